@@ -1,0 +1,55 @@
+using NLog;
+using NLog.Config;
+using NLog.Layouts;
+using NLog.Targets;
+using NLog.Targets.Wrappers;
+using System;
+
+namespace TWS_AddOnService
+{
+    public class CInit
+    {
+        private static FileTarget _logFileTarget = null;
+
+        public static void InitializeNLog(string fileName)
+        {
+            try
+            {
+                string path = AppDomain.CurrentDomain.BaseDirectory;
+                DateTime now = DateTime.Now;
+                string log_filename = path + fileName;
+
+                _logFileTarget = new FileTarget()
+                {
+                    FileName = log_filename,
+                    Layout = new CsvLayout()
+                    {
+                        Columns =
+                        {
+                            new CsvColumn("Time", "${longdate}"),
+                            new CsvColumn("Level", "${level}"),
+                            new CsvColumn("Message", "${message}"),
+                        }
+                    },
+                    ArchiveNumbering = ArchiveNumberingMode.Rolling,
+                    MaxArchiveFiles = 15,
+                    ArchiveAboveSize = 10485760, // in bytes
+                };
+
+                SimpleConfigurator.ConfigureForTargetLogging(new AsyncTargetWrapper(_logFileTarget), LogLevel.Info);
+            }
+            catch (Exception exc)
+            {
+                Console.WriteLine(exc.Message);
+            }
+
+
+        }
+
+        public static void ChangeLogLevel(LogLevel logLevel)
+        {
+            if (_logFileTarget != null)
+                SimpleConfigurator.ConfigureForTargetLogging(_logFileTarget, logLevel);
+        }
+    }
+}
