@@ -4,6 +4,7 @@ using NLog.Layouts;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
 using System;
+using System.IO;
 
 namespace TWS_AddOnService
 {
@@ -17,7 +18,7 @@ namespace TWS_AddOnService
             {
                 string path = AppDomain.CurrentDomain.BaseDirectory;
                 DateTime now = DateTime.Now;
-                string log_filename = path + fileName;
+                string log_filename = Path.Combine(path, fileName);
 
                 _logFileTarget = new FileTarget()
                 {
