@@ -17,7 +17,6 @@ namespace TWS_AddOnService
             try
             {
                 string path = AppDomain.CurrentDomain.BaseDirectory;
-                DateTime now = DateTime.Now;
                 string log_filename = Path.Combine(path, fileName);
 
                 _logFileTarget = new FileTarget()
