@@ -382,9 +382,7 @@ namespace DaldaTor
 
             MethodBase mb = sf.GetMethod();
 
-            string s = mb.DeclaringType.Name + "." + mb.Name + "()";
-
-            return s;
+            return mb.DeclaringType.Name + "." + mb.Name + "()";
         }
 
         #endregion Methods

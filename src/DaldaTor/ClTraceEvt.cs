@@ -104,7 +104,7 @@ namespace DaldaTor
 
                     // Log event
 					if (m_EvtLog != null) 
-                        m_EvtLog.WriteEntry(str, type, id, (short)0, data);
+                        m_EvtLog.WriteEntry(str, type, id, 0, data);
 				}
 			}
 			catch(Exception e)
