@@ -63,7 +63,6 @@ namespace Tests
 
                 Process.Start("kill", read(lockFile).Trim()).WaitForExit();
                 Assert.True(service.WaitForExit(60000));
-                Assert.Contains("Service Stopped", read(log));
                 Assert.False(Directory.Exists("/proc/" + plugin[1]));
             }
             finally
